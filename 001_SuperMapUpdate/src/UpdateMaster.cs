@@ -300,7 +300,7 @@ namespace SuperMap.Update
                     CleanUp();
                     if (FileProgress != null)
                     {
-                        FileProgress(this, new ProgressEventArgs(0));
+                        FileProgress(this, new ProgressEventArgs(0d));
                     }
                     m_step = Step.DecompressFail;
                     if (StepChanged != null)
@@ -348,7 +348,7 @@ namespace SuperMap.Update
 
                     if (FileProgress != null)
                     {
-                        FileProgress(this, new ProgressEventArgs(0));
+                        FileProgress(this, new ProgressEventArgs(0d));
                     }
                     m_step = Step.SetupFail;
                     if (StepChanged != null)
