@@ -47,7 +47,10 @@ namespace UpdateServer
                     try
                     {
                         HttpListenerContext context = m_listener.GetContext();
-                        ThreadPool.QueueUserWorkItem(delegate { Handle(context); });
+                        // One thread for each request, so that throttled downloads don't wait for the pool.
+                        Thread worker = new Thread(delegate () { Handle(context); });
+                        worker.IsBackground = true;
+                        worker.Start();
                     }
                     catch (HttpListenerException)
                     {

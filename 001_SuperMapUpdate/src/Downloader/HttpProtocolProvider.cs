@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Net;
+using System.Threading;
 
 namespace SuperMap.Update.Downloader
 {
@@ -9,15 +10,21 @@ namespace SuperMap.Update.Downloader
     /// </summary>
     public class HttpProtocolProvider : IProtocolProvider
     {
+        private const int MaxConnections = 64;
+
         public void Initialize(Downloader downloader)
         {
-            // Each segment holds its own connection to the same server.
-            ServicePointManager.DefaultConnectionLimit = Math.Max(ServicePointManager.DefaultConnectionLimit, 64);
+            // Under Mono a blocking HTTP read waits on a pool thread, so each segment needs one at once.
+            int workerThreads, completionPortThreads;
+            ThreadPool.GetMinThreads(out workerThreads, out completionPortThreads);
+            ThreadPool.SetMinThreads(Math.Max(workerThreads, MaxConnections), completionPortThreads);
         }
 
         public Stream CreateStream(ResourceLocation rl, long initialPosition, long endPosition)
         {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(rl.URL);
+            // Each segment holds its own connection to the same server.
+            request.ServicePoint.ConnectionLimit = Math.Max(request.ServicePoint.ConnectionLimit, MaxConnections);
             if (endPosition > 0)
             {
                 request.AddRange(initialPosition, endPosition - 1);
