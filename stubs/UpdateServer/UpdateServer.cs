@@ -146,7 +146,9 @@ namespace UpdateServer
             string description = Path.Combine(versionFolder, "description.txt");
             update.Add(new XAttribute("version", newest.ToString()),
                 new XAttribute("description", File.Exists(description) ? File.ReadAllText(description).Trim() : string.Empty));
-            foreach (string file in Directory.GetFiles(versionFolder))
+            string[] files = Directory.GetFiles(versionFolder);
+            Array.Sort(files, StringComparer.Ordinal);
+            foreach (string file in files)
             {
                 string name = Path.GetFileName(file);
                 if (file != description)

@@ -4,7 +4,7 @@
 using System.Diagnostics;
 using System.Linq;
 
-namespace ZipTool
+namespace ZipToolStub
 {
     internal static class Program
     {

@@ -110,7 +110,7 @@ namespace SuperMap.Update.Downloader
         }
 
         /// <summary>
-        /// Pauses and removes every download.
+        /// Pauses and removes every download, and drops the DownloadEnded handlers.
         /// </summary>
         public void Dispose()
         {
@@ -118,6 +118,7 @@ namespace SuperMap.Update.Downloader
             {
                 RemoveDownload(i);
             }
+            DownloadEnded = null;
         }
 
         private void downloader_Ending(object sender, EventArgs e)
