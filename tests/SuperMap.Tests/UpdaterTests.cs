@@ -69,6 +69,19 @@ namespace SuperMap.Tests
             Assert.True(condition());
         }
 
+        /// <summary>
+        /// Starts the update, pauses it during the second package, and gives the bytes it holds.
+        /// </summary>
+        private static long UpdateAndPause(UpdateMaster master)
+        {
+            master.Update();
+            UpdateItem big = master.UpdateItems[1];
+            WaitFor(() => big.Downloader != null && big.Downloader.Transfered > 0);
+            master.DownloadPause();
+            WaitFor(() => big.Downloader.State == DownloaderState.Paused);
+            return big.Downloader.Transfered;
+        }
+
         [Fact]
         public void UpdateChecksDownloadsPausesContinuesAndInstalls()
         {
@@ -83,12 +96,8 @@ namespace SuperMap.Tests
             Step[] finalStep = new Step[1];
             UpdateMaster master = NewMaster(preparer, ended, finalStep);
             master.ParseUpdateURL(preparer.UpdateItemInfos);
-            master.Update();
+            long paused = UpdateAndPause(master);
             UpdateItem big = master.UpdateItems[1];
-            WaitFor(() => big.Downloader != null && big.Downloader.Transfered > 0);
-            master.DownloadPause();
-            WaitFor(() => big.Downloader.State == DownloaderState.Paused);
-            long paused = big.Downloader.Transfered;
             Thread.Sleep(300);
             Assert.Equal(paused, big.Downloader.Transfered);
             Assert.True(paused < m_big.Length);
@@ -132,13 +141,8 @@ namespace SuperMap.Tests
             UpdatePreparer preparer = Check("6.0.0.0");
             UpdateMaster master = NewMaster(preparer, new ManualResetEvent(false), new Step[1]);
             master.ParseUpdateURL(preparer.UpdateItemInfos);
-            master.Update();
-            UpdateItem big = master.UpdateItems[1];
-            WaitFor(() => big.Downloader != null && big.Downloader.Transfered > 0);
             // What MainForm does when it is closed during the download.
-            master.DownloadPause();
-            WaitFor(() => big.Downloader.State == DownloaderState.Paused);
-            long paused = big.Downloader.Transfered;
+            long paused = UpdateAndPause(master);
             master.RecordUpdateItem();
             DownloadManager.Instance.persistedList.SaveList();
             DownloadManager.Instance.Dispose();
