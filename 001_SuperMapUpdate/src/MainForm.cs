@@ -13,7 +13,6 @@ namespace SuperMap.Update
     /// </summary>
     public class MainForm : Form
     {
-        private string[] m_args;
         private UpdatePreparer m_preparer;
         private UpdateMaster m_updateMaster;
         private bool m_paused;
@@ -34,7 +33,6 @@ namespace SuperMap.Update
 
         public MainForm(string[] args)
         {
-            m_args = args;
             InitializeComponent();
             m_preparer = new UpdatePreparer();
             m_updateMaster = new UpdateMaster();

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace SuperMap.Update.Downloader
 {
@@ -41,15 +42,7 @@ namespace SuperMap.Update.Downloader
         /// </summary>
         public double TotalDownloadRate
         {
-            get
-            {
-                double rate = 0;
-                foreach (Downloader downloader in m_downloads.ToArray())
-                {
-                    rate += downloader.Rate;
-                }
-                return rate;
-            }
+            get { return m_downloads.ToArray().Sum(d => d.Rate); }
         }
 
         /// <summary>
@@ -59,14 +52,9 @@ namespace SuperMap.Update.Downloader
         {
             get
             {
-                long size = 0;
-                long transfered = 0;
-                foreach (Downloader downloader in m_downloads.ToArray())
-                {
-                    size += downloader.FileSize;
-                    transfered += downloader.Transfered;
-                }
-                return size == 0 ? 0 : transfered * 100.0 / size;
+                Downloader[] downloads = m_downloads.ToArray();
+                long size = downloads.Sum(d => d.FileSize);
+                return size == 0 ? 0 : downloads.Sum(d => d.Transfered) * 100.0 / size;
             }
         }
 

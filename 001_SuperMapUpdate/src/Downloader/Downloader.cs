@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 
 namespace SuperMap.Update.Downloader
@@ -100,15 +101,7 @@ namespace SuperMap.Update.Downloader
         /// </summary>
         public long Transfered
         {
-            get
-            {
-                long transfered = 0;
-                foreach (Segment segment in m_segments.ToArray())
-                {
-                    transfered += segment.Transfered;
-                }
-                return transfered;
-            }
+            get { return m_segments.ToArray().Sum(s => s.Transfered); }
         }
 
         /// <summary>
@@ -116,15 +109,7 @@ namespace SuperMap.Update.Downloader
         /// </summary>
         public double Rate
         {
-            get
-            {
-                double rate = 0;
-                foreach (Segment segment in m_segments.ToArray())
-                {
-                    rate += segment.Rate;
-                }
-                return rate;
-            }
+            get { return m_segments.ToArray().Sum(s => s.Rate); }
         }
 
         /// <summary>
