@@ -27,7 +27,7 @@ namespace SuperMap.Update
         /// <summary>
         /// 更新服务器地址，取自配置文件中的 UpdateServer
         /// </summary>
-        public static string UpdateServer = ConfigurationManager.AppSettings["UpdateServer"] ?? "http://127.0.0.1:8020/update";
+        public static string UpdateServer = ConfigurationManager.AppSettings["UpdateServer"];
 
         /// <summary>
         /// 产品系列（7C 或 6R），由产品识别设置

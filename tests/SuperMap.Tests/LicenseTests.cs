@@ -17,7 +17,7 @@ namespace SuperMap.Tests
         [Fact]
         public void GetMemorySizeGivesZeroAndTheStatus()
         {
-            int size = -1;
+            int size;
             string message = null;
             Assert.False(ConfigureTools.GetMemorySize("1", out size, ref message));
             Assert.Equal(0, size);

@@ -169,8 +169,9 @@ namespace SuperMap.Tests
         [Fact]
         public void CheckFindsNothingWhenCurrentOrServerDown()
         {
-            Assert.False(Check("6.1.0.0").CheckUpdate());
-            Assert.Empty(new UpdatePreparer().UpdateItemInfos);
+            UpdatePreparer current = Check("6.1.0.0");
+            Assert.False(current.ProductUpdate.NewUpdate);
+            Assert.Empty(current.UpdateItemInfos);
             m_server.Stop();
             UpdatePreparer preparer = Check("6.0.0.0");
             Assert.Null(preparer.ProductUpdate);
