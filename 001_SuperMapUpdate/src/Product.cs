@@ -98,6 +98,42 @@ namespace SuperMap.Update
         }
 
         /// <summary>
+        /// 由 Bin 目录下的语系目录判断产品语言
+        /// </summary>
+        public static Language GetLanguage(string binPath)
+        {
+            // English is used when no culture folder matches.
+            Language lang = Language.ENU;
+            // Only folders with a hyphen, such as "zh-CN", are checked. The first matching
+            // folder in enumeration order decides, so with both zh-CN and ja-JP present
+            // the result depends on that order.
+            var subdirs = Directory.GetDirectories(binPath, "*-*");
+
+            foreach (string subdir in subdirs)
+            {
+                if (subdir.Contains("zh-CN"))
+                {
+                    lang = Language.CHS;
+                    break;
+                }
+
+                if (subdir.Contains("ja-JP"))
+                {
+                    lang = Language.JPA;
+                    break;
+                }
+
+                if (subdir.Contains("en-US"))
+                {
+                    lang = Language.ENU;
+                    break;
+                }
+            }
+
+            return lang;
+        }
+
+        /// <summary>
         /// 判断是不是iDesktopX, iObjects目录
         /// </summary>
         /// <param name="path"></param>

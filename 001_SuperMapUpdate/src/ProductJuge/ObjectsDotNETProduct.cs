@@ -53,35 +53,7 @@ namespace SuperMap.Update.ProductJuge
                     }
                     product.Version = version;
 
-                    // English is used when no culture folder matches.
-                    Language lang = Language.ENU;
-                    // Only folders with a hyphen, such as "zh-CN", are checked. The first matching
-                    // folder in enumeration order decides, so with both zh-CN and ja-JP present
-                    // the result depends on that order.
-                    var subdirs = Directory.GetDirectories(binPath, "*-*");
-
-                    foreach (string subdir in subdirs)
-                    {
-                        if (subdir.Contains("zh-CN"))
-                        {
-                            lang = Language.CHS;
-                            break;
-                        }
-
-                        if (subdir.Contains("ja-JP"))
-                        {
-                            lang = Language.JPA;
-                            break;
-                        }
-
-                        if (subdir.Contains("en-US"))
-                        {
-                            lang = Language.ENU;
-                            break;
-                        }
-                    }
-
-                    product.Language = lang;
+                    product.Language = Product.GetLanguage(binPath);
                 }
             }
             return product;

@@ -55,22 +55,7 @@ namespace SuperMap.Update.ProductJuge
             product.Series = Global.Series;
             product.Platform = GetPlatform(versionFile);
 
-            // 无匹配的语系目录时为英文
-            Language lang = Language.ENU;
-            foreach (string subdir in Directory.GetDirectories(binPath, "*-*"))
-            {
-                if (subdir.Contains("zh-CN"))
-                {
-                    lang = Language.CHS;
-                    break;
-                }
-                if (subdir.Contains("ja-JP"))
-                {
-                    lang = Language.JPA;
-                    break;
-                }
-            }
-            product.Language = lang;
+            product.Language = Product.GetLanguage(binPath);
             return product;
         }
 
