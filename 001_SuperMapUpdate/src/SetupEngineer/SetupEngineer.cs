@@ -22,20 +22,7 @@ namespace SuperMap.Update.SetupEngineer
         /// </summary>
         public bool Backup(string currentFile, string backupFile)
         {
-            try
-            {
-                if (File.Exists(currentFile))
-                {
-                    Directory.CreateDirectory(Path.GetDirectoryName(backupFile));
-                    File.Copy(currentFile, backupFile, true);
-                }
-                return true;
-            }
-            catch (Exception ex)
-            {
-                DebugForm.TraceMessage("Backup", ex);
-                return false;
-            }
+            return !File.Exists(currentFile) || Copy(currentFile, backupFile, "Backup");
         }
 
         /// <summary>
@@ -43,15 +30,23 @@ namespace SuperMap.Update.SetupEngineer
         /// </summary>
         public bool Setup(string decompressedFile, string currentFile)
         {
+            return Copy(decompressedFile, currentFile, "Setup");
+        }
+
+        /// <summary>
+        /// 复制文件，目标目录不存在时先创建；失败时记入调试信息
+        /// </summary>
+        private static bool Copy(string sourceFile, string targetFile, string step)
+        {
             try
             {
-                Directory.CreateDirectory(Path.GetDirectoryName(currentFile));
-                File.Copy(decompressedFile, currentFile, true);
+                Directory.CreateDirectory(Path.GetDirectoryName(targetFile));
+                File.Copy(sourceFile, targetFile, true);
                 return true;
             }
             catch (Exception ex)
             {
-                DebugForm.TraceMessage("Setup", ex);
+                DebugForm.TraceMessage(step, ex);
                 return false;
             }
         }
