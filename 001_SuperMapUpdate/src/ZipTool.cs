@@ -59,6 +59,11 @@ namespace SuperMap.Update
                 process.StartInfo.UseShellExecute = false;
                 process.Start();
                 process.WaitForExit();
+                // 压缩工具以非零退出码表示解压失败
+                if (process.ExitCode != 0)
+                {
+                    return false;
+                }
             }
             catch (Exception e)
             {

@@ -92,15 +92,24 @@ namespace SuperMap.Tests
             Assert.Equal(ProductType.SuperMapLicenseCenter, center.ProductType);
             Assert.Equal("7.2.0.0", center.Version);
 
+            // The manager's .config and .pdb are no assemblies to load.
             Product manager = JugeNewFolder(root =>
             {
                 File.WriteAllText(Path.Combine(root, "LicenseRead.dll"), string.Empty);
-                TestFolders.CompileVersionDll(Path.Combine(root, "SuperMap.LicenseManager.exe"), "6.0.0.0", "x86");
+                TestFolders.CompileVersionDll(Path.Combine(root, "SuperMapLicenseManager.exe"), "6.0.0.0", "x86");
+                File.WriteAllText(Path.Combine(root, "SuperMapLicenseManager.exe.config"), "<configuration/>");
+                File.WriteAllText(Path.Combine(root, "SuperMapLicenseManager.pdb"), string.Empty);
             });
             Assert.Equal(ProductType.SuperMapLicenseManager, manager.ProductType);
             Assert.Equal("6.0.0.0", manager.Version);
 
             Assert.Null(JugeNewFolder(root => MakeBin(root, "Bin")));
+            // Two LicenseRead files without the manager are no License Manager.
+            Assert.Null(JugeNewFolder(root =>
+            {
+                File.WriteAllText(Path.Combine(root, "LicenseRead.dll"), string.Empty);
+                File.WriteAllText(Path.Combine(root, "LicenseRead.xml"), string.Empty);
+            }));
         }
 
         [Fact]
@@ -139,6 +148,11 @@ namespace SuperMap.Tests
             Assert.Equal(3, segments.Length);
             Assert.Equal(333, segments[1].StartPosition);
             Assert.Equal(1000, segments[2].EndPosition);
+
+            // Segments past 2 GB keep their 64-bit ends.
+            segments = new MinSizeSegmentCalculator().GetSegments(2, new RemoteFileInfo { FileSize = 6L << 30 });
+            Assert.Equal(3L << 30, segments[0].EndPosition);
+            Assert.Equal(3L << 30, segments[1].StartPosition);
         }
 
         [Fact]

@@ -133,6 +133,20 @@ namespace SuperMap.Tests
             Assert.Equal("old x", File.ReadAllText(Path.Combine(TestFolders.Base, "x.txt")));
             Assert.Equal("b", File.ReadAllText(Path.Combine(TestFolders.Base, "blocker")));
             Assert.False(File.Exists(Path.Combine(TestFolders.Base, "update.log")));
+
+            // A package cut short makes the zip tool fail, and nothing is installed.
+            TestFolders.AddPackage(m_serverFolder, "SuperMapObjectsJava", "6.3.0.0", "d.zip", Tuple.Create("x.txt", m_big));
+            string cut = Path.Combine(m_serverFolder, "SuperMapObjectsJava", "6.3.0.0", "d.zip");
+            File.WriteAllBytes(cut, File.ReadAllBytes(cut).Take(m_big.Length / 2).ToArray());
+            preparer = Check("6.0.0.0");
+            ended.Reset();
+            master = NewMaster(preparer, ended, finalStep);
+            master.ParseUpdateURL(preparer.UpdateItemInfos);
+            master.Update();
+
+            Assert.True(ended.WaitOne(30000));
+            Assert.Equal(Step.DecompressFail, finalStep[0]);
+            Assert.Equal("old x", File.ReadAllText(Path.Combine(TestFolders.Base, "x.txt")));
         }
 
         [Fact]

@@ -35,7 +35,7 @@ namespace SuperMap.Update.Downloader
                 }
                 else
                 {
-                    list.Add(new CalculatedSegment(position, position + (int) segmentSize));
+                    list.Add(new CalculatedSegment(position, position + segmentSize));
                 }
 
                 // Each segment starts where the previous one ended, so the segments are

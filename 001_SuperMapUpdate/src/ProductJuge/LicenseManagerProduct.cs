@@ -24,16 +24,15 @@ namespace SuperMap.Update.ProductJuge
                 {
                     i++;
                 }
-                else if (fileName.Contains("LicenseManager"))
+                // Only the LicenseManager program is loaded below; its .config or .pdb is no assembly.
+                else if (fileName.Contains("LicenseManager") && Path.GetExtension(file).Equals(".exe", StringComparison.OrdinalIgnoreCase))
                 {
-                    i++;
                     licenseManagerFile = file;
                 }
             }
             Product product=null ;
-            // The counter counts files, not kinds of file, so two LicenseRead files with no
-            // LicenseManager file also pass, and LoadFile is then called with an empty path.
-            if (i > 1)//必须2个文件都在一个目录
+            // The counter counts the LicenseRead files; the LicenseManager program must be there too.
+            if (i > 0 && licenseManagerFile.Length > 0)//必须2个文件都在一个目录
             {
                 // LoadFile loads the assembly into the current process and keeps it there; it
                 // throws if the file is not a managed assembly.
@@ -50,14 +49,16 @@ namespace SuperMap.Update.ProductJuge
                         {
                             break;
                         }
-                        ResourceReader read = new ResourceReader(stream);
-                        IDictionaryEnumerator d = read.GetEnumerator();
-                        while (d.MoveNext())
+                        using (ResourceReader read = new ResourceReader(stream))
                         {
-                            if (d.Key.ToString().Equals("Version"))
+                            IDictionaryEnumerator d = read.GetEnumerator();
+                            while (d.MoveNext())
                             {
-                                version = d.Value.ToString();
-                                break;
+                                if (d.Key.ToString().Equals("Version"))
+                                {
+                                    version = d.Value.ToString();
+                                    break;
+                                }
                             }
                         }
                         break;
