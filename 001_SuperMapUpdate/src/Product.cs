@@ -351,22 +351,27 @@ namespace SuperMap.Update
         {
             FileStream fs = new FileStream(dllPath, FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
-            // Offset 60 (0x3C) in the DOS header holds the file offset of the PE signature.
-            fs.Seek(60, SeekOrigin.Begin);
-            Int32 PEOffset = br.ReadInt32();
-            fs.Seek(PEOffset, SeekOrigin.Begin);
-            UInt32 PEHead = br.ReadUInt32();
-            // 17744 is "PE\0\0" read as a little-endian UInt32; the machine type is the UInt16
-            // that follows it.
-            if (PEHead != 17744)
+            MachineType machineUint;
+            try
             {
-                // When this exception or any read error is thrown, the stream and reader are not
-                // closed.
-                throw (new Exception("Can't find PE header"));
+                // Offset 60 (0x3C) in the DOS header holds the file offset of the PE signature.
+                fs.Seek(60, SeekOrigin.Begin);
+                Int32 PEOffset = br.ReadInt32();
+                fs.Seek(PEOffset, SeekOrigin.Begin);
+                UInt32 PEHead = br.ReadUInt32();
+                // 17744 is "PE\0\0" read as a little-endian UInt32; the machine type is the UInt16
+                // that follows it.
+                if (PEHead != 17744)
+                {
+                    throw (new Exception("Can't find PE header"));
+                }
+                machineUint = (MachineType)br.ReadUInt16();
             }
-            MachineType machineUint = (MachineType)br.ReadUInt16();
-            br.Close();
-            fs.Close();
+            finally
+            {
+                br.Close();
+                fs.Close();
+            }
             return machineUint;
         }
     }

@@ -69,8 +69,8 @@ namespace SuperMap.Update
 			public uint dwNumberOfProcessors;
 			public uint dwProcessorType;
 			public uint dwAllocationGranularity;
-			public uint dwProcessorLevel;
-			public uint dwProcessorRevision;
+			public ushort dwProcessorLevel;
+			public ushort dwProcessorRevision;
 		}
 
 		/// <summary>
@@ -124,9 +124,13 @@ namespace SuperMap.Update
 				string managementInfo = "";
 				// Only the last operating system instance's text is kept. With no instances the
 				// string stays empty and the Substring calls below throw into the catch.
-				foreach (ManagementObject os in osSet)
+				using (Searcher)
+				using (osSet)
 				{
-					managementInfo = os.GetText(TextFormat.Mof);
+					foreach (ManagementObject os in osSet)
+					{
+						managementInfo = os.GetText(TextFormat.Mof);
+					}
 				}
 				string installDateStringElement = "InstallDate";
 				string upTimeStringElement = "LastBootUpTime";
@@ -162,8 +166,10 @@ namespace SuperMap.Update
 				key = key.OpenSubKey("HARDWARE\\DESCRIPTION\\System\\CentralProcessor\\0");
 
 				// Get values and store them
-
-				builder.AppendLine("Processor Info:" + key.GetValue("ProcessorNameString").ToString().Trim());
+				using (key)
+				{
+					builder.AppendLine("Processor Info:" + key.GetValue("ProcessorNameString").ToString().Trim());
+				}
 			}
 			catch (Exception exp)
 			{
@@ -212,20 +218,24 @@ namespace SuperMap.Update
 				new ManagementObjectSearcher("root\\CIMV2",
 					"SELECT * FROM Win32_VideoController");
 
-				foreach (ManagementObject queryObj in searcher.Get())
+				using (searcher)
+				using (ManagementObjectCollection videoControllers = searcher.Get())
 				{
-					// Indexing a null WMI property throws on ToString and ends the loop for every
-					// remaining adapter.
-					builder.AppendLine("适配器兼容性   " + queryObj["AdapterCompatibility"].ToString());
-					builder.AppendLine("适配器类型 " + queryObj["AdapterDACType"].ToString());
-					builder.AppendLine("视频模式描述" + queryObj["VideoModeDescription"].ToString());
-					builder.AppendLine("字幕" + queryObj["Caption"].ToString());
-					builder.AppendLine("目前比特每像素" + queryObj["CurrentBitsPerPixel"].ToString());
-					builder.AppendLine("目前的水平分辨率" + queryObj["CurrentHorizontalResolution"].ToString());
-					builder.AppendLine("视频处理器" + queryObj["VideoProcessor"].ToString());
-					builder.AppendLine("最大刷新率" + queryObj["MaxRefreshRate"].ToString());
-					builder.AppendLine("设备ID" + queryObj["DeviceID"].ToString());
-					builder.AppendLine("描述" + queryObj["Description"].ToString());
+					foreach (ManagementObject queryObj in videoControllers)
+					{
+						// Indexing a null WMI property throws on ToString and ends the loop for every
+						// remaining adapter.
+						builder.AppendLine("适配器兼容性   " + queryObj["AdapterCompatibility"].ToString());
+						builder.AppendLine("适配器类型 " + queryObj["AdapterDACType"].ToString());
+						builder.AppendLine("视频模式描述" + queryObj["VideoModeDescription"].ToString());
+						builder.AppendLine("字幕" + queryObj["Caption"].ToString());
+						builder.AppendLine("目前比特每像素" + queryObj["CurrentBitsPerPixel"].ToString());
+						builder.AppendLine("目前的水平分辨率" + queryObj["CurrentHorizontalResolution"].ToString());
+						builder.AppendLine("视频处理器" + queryObj["VideoProcessor"].ToString());
+						builder.AppendLine("最大刷新率" + queryObj["MaxRefreshRate"].ToString());
+						builder.AppendLine("设备ID" + queryObj["DeviceID"].ToString());
+						builder.AppendLine("描述" + queryObj["Description"].ToString());
+					}
 				}
 			}
 			catch (Exception exp)
@@ -241,12 +251,16 @@ namespace SuperMap.Update
 				ManagementObjectSearcher excuter = new ManagementObjectSearcher(wqlObjectQuery);
 				ManagementObjectCollection cpuMessageCollection = excuter.Get();
 
-				foreach (ManagementObject cpuMessageItem in cpuMessageCollection)
+				using (excuter)
+				using (cpuMessageCollection)
 				{
-					builder.AppendLine("磁盘类型: " + cpuMessageItem["Description"].ToString());
-					builder.AppendLine("分区类型: " + cpuMessageItem["FileSystem"].ToString());
-					builder.AppendLine("可用空间: " + cpuMessageItem["FreeSpace"].ToString());
-					builder.AppendLine("实际大小: " + cpuMessageItem["Size"].ToString());
+					foreach (ManagementObject cpuMessageItem in cpuMessageCollection)
+					{
+						builder.AppendLine("磁盘类型: " + cpuMessageItem["Description"].ToString());
+						builder.AppendLine("分区类型: " + cpuMessageItem["FileSystem"].ToString());
+						builder.AppendLine("可用空间: " + cpuMessageItem["FreeSpace"].ToString());
+						builder.AppendLine("实际大小: " + cpuMessageItem["Size"].ToString());
+					}
 				}
 			}
 			catch (Exception exp)

@@ -159,7 +159,7 @@ namespace SuperMap.Update
             SystemInfo.CPU_INFO cpuInfo = new SystemInfo.CPU_INFO();
             SystemInfo.GetSystemInfo(ref cpuInfo);
 
-            int maxSegments = (int)cpuInfo.dwProcessorLevel * 2;
+            int maxSegments = (int)cpuInfo.dwNumberOfProcessors * 2;
             Downloader.DownloadManager.Instance.persistedList.LoadSavedList();
 
             foreach (UpdateItem item in m_updateItems)

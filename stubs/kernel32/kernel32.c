@@ -12,8 +12,8 @@
 typedef struct
 {
     uint32_t dwOemId, dwPageSize, lpMinimumApplicationAddress, lpMaximumApplicationAddress,
-        dwActiveProcessorMask, dwNumberOfProcessors, dwProcessorType, dwAllocationGranularity,
-        dwProcessorLevel, dwProcessorRevision;
+        dwActiveProcessorMask, dwNumberOfProcessors, dwProcessorType, dwAllocationGranularity;
+    uint16_t wProcessorLevel, wProcessorRevision;
 } CPU_INFO;
 
 typedef struct
@@ -43,7 +43,7 @@ void GetSystemInfo(CPU_INFO *info)
     {
         if (sscanf(line, "cpu family : %u", &family) == 1)
         {
-            info->dwProcessorLevel = family;
+            info->wProcessorLevel = (uint16_t)family;
             break;
         }
     }

@@ -13,9 +13,10 @@ namespace SuperMap.Update.Downloader.Common
             }
 
             string str = ts.ToString();
-            // Cuts the text at the last '.', so "01:02:03.4560000" becomes "01:02:03".
+            // Cuts the fraction of a second after the last ':', so "01:02:03.4560000" becomes
+            // "01:02:03", and the day count of "1.02:03:04" stays.
             int index = str.LastIndexOf('.');
-            return index > 0 ? str.Remove(index) : str;
+            return index > str.LastIndexOf(':') ? str.Remove(index) : str;
         }
     }
 }
