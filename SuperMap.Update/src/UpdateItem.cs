@@ -1,6 +1,5 @@
 using SuperMap.Update.Downloader;
 using System;
-using System.Web.UI.WebControls;
 using System.Xml.Serialization;
 
 namespace SuperMap.Update
