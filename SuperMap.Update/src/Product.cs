@@ -56,7 +56,7 @@ namespace SuperMap.Update
         /// </summary>
         public string Series { get; set; }
 
-        //-----道法
+        //-----方法
         /// <summary>
         /// 判断路径中产品信息
         /// </summary>
@@ -351,7 +351,7 @@ namespace SuperMap.Update
         {
             FileStream fs = new FileStream(dllPath, FileMode.Open, FileAccess.Read);
             BinaryReader br = new BinaryReader(fs);
-            MachineType machineUint;
+            MachineType machineType;
             try
             {
                 // Offset 60 (0x3C) in the DOS header holds the file offset of the PE signature.
@@ -365,14 +365,14 @@ namespace SuperMap.Update
                 {
                     throw (new Exception("Can't find PE header"));
                 }
-                machineUint = (MachineType)br.ReadUInt16();
+                machineType = (MachineType)br.ReadUInt16();
             }
             finally
             {
                 br.Close();
                 fs.Close();
             }
-            return machineUint;
+            return machineType;
         }
     }
 }

@@ -15,7 +15,7 @@ namespace SuperMap.Update
         /// Backing field shared by CheckInterval and TimeSinceLastEventTicks, so setting either
         /// property changes the other.
         /// </summary>
-        private TimeSpan m_imeSinceLastEventTicks = new TimeSpan();
+        private TimeSpan m_checkInterval = new TimeSpan();
 
         public ProductUpdate()
         {
@@ -40,8 +40,8 @@ namespace SuperMap.Update
         [XmlIgnore]
         public TimeSpan CheckInterval
         {
-            get { return m_imeSinceLastEventTicks; }
-            set { m_imeSinceLastEventTicks = value; }
+            get { return m_checkInterval; }
+            set { m_checkInterval = value; }
         }
 
         /// <summary>
@@ -49,10 +49,10 @@ namespace SuperMap.Update
         /// </summary>
         public long TimeSinceLastEventTicks
         {
-            get { return m_imeSinceLastEventTicks.Ticks; }
+            get { return m_checkInterval.Ticks; }
             // CheckInterval is XmlIgnore, so the interval is saved and restored through this tick
             // count. For example, 144000000000 loads back as 4 hours.
-            set { m_imeSinceLastEventTicks = new TimeSpan(value); }
+            set { m_checkInterval = new TimeSpan(value); }
         }
 
         /// <summary>

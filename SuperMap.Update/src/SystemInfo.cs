@@ -248,18 +248,18 @@ namespace SuperMap.Update
 				// Only drive E: is queried; if it does not exist, nothing is appended and nothing
 				// is traced.
 				WqlObjectQuery wqlObjectQuery = new WqlObjectQuery("SELECT * FROM Win32_LogicalDisk WHERE DeviceID = 'e:'");
-				ManagementObjectSearcher excuter = new ManagementObjectSearcher(wqlObjectQuery);
-				ManagementObjectCollection cpuMessageCollection = excuter.Get();
+				ManagementObjectSearcher diskSearcher = new ManagementObjectSearcher(wqlObjectQuery);
+				ManagementObjectCollection disks = diskSearcher.Get();
 
-				using (excuter)
-				using (cpuMessageCollection)
+				using (diskSearcher)
+				using (disks)
 				{
-					foreach (ManagementObject cpuMessageItem in cpuMessageCollection)
+					foreach (ManagementObject disk in disks)
 					{
-						builder.AppendLine("磁盘类型: " + cpuMessageItem["Description"].ToString());
-						builder.AppendLine("分区类型: " + cpuMessageItem["FileSystem"].ToString());
-						builder.AppendLine("可用空间: " + cpuMessageItem["FreeSpace"].ToString());
-						builder.AppendLine("实际大小: " + cpuMessageItem["Size"].ToString());
+						builder.AppendLine("磁盘类型: " + disk["Description"].ToString());
+						builder.AppendLine("分区类型: " + disk["FileSystem"].ToString());
+						builder.AppendLine("可用空间: " + disk["FreeSpace"].ToString());
+						builder.AppendLine("实际大小: " + disk["Size"].ToString());
 					}
 				}
 			}

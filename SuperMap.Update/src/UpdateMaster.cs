@@ -318,8 +318,8 @@ namespace SuperMap.Update
 
             UpdateLog.Instance.AppendLine();
             UpdateLog.Instance.Append("已备份文件:  ");
-            string item1 = m_backupPath.Replace(m_currentPath, "");
-            UpdateLog.Instance.AppendLine(item1.Substring(0, item1.Length - 1));
+            string backupFolder = m_backupPath.Replace(m_currentPath, "");
+            UpdateLog.Instance.AppendLine(backupFolder.Substring(0, backupFolder.Length - 1));
             UpdateLog.Instance.AppendLine();
 
             string[] decompressedItems = Directory.GetFiles(m_decompressPath, "*.*", SearchOption.AllDirectories);
@@ -331,14 +331,14 @@ namespace SuperMap.Update
                 string backupFile = currentFile.Replace(m_currentPath, m_backupPath);
                 if (setupEngineer.Backup(currentFile, backupFile) && setupEngineer.Setup(decompressedFile, currentFile))
                 {
-                    string item2 = currentFile.Remove(0, m_currentPath.Length);
+                    string installedFile = currentFile.Remove(0, m_currentPath.Length);
                     if (FileProgress != null)
                     {
                         FileProgress(this, new ProgressEventArgs((double)i / (double)decompressedItems.Length * 50 + 50,
-                            "正在安装: " + item2));
+                            "正在安装: " + installedFile));
                     }
                     UpdateLog.Instance.Append("已更新文件:  ");
-                    UpdateLog.Instance.AppendLine(item2);
+                    UpdateLog.Instance.AppendLine(installedFile);
                     continue;
                 }
                 else

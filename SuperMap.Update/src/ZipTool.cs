@@ -46,13 +46,13 @@ namespace SuperMap.Update
             DebugForm.TimeConsumption("下载ZipTool工具", TimeOperation.End);
         }
 
-        public static bool UnZip(string zipFile, string tartgetPath)
+        public static bool UnZip(string zipFile, string targetPath)
         {
             try
             {
                 System.Diagnostics.Process process = new System.Diagnostics.Process();
                 process.StartInfo.FileName = m_filePath;
-                process.StartInfo.Arguments = "x \"" + zipFile + "\" -aoa -o\"" + tartgetPath + "\"";
+                process.StartInfo.Arguments = "x \"" + zipFile + "\" -aoa -o\"" + targetPath + "\"";
                 process.StartInfo.CreateNoWindow = true;
                 process.StartInfo.WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden;
                 process.StartInfo.WorkingDirectory = Path.GetDirectoryName(m_filePath);

@@ -9,8 +9,8 @@ namespace SuperMap.Update.Downloader
 		/// Calculates the segments for a remote file with the given segment count and file properties.
 		/// </summary>
 		/// <param name="segmentCount">The segment count to calculate.</param>
-		/// <param name="fileSize">The file size.</param>
+		/// <param name="remoteFileInfo">The remote file information.</param>
 		/// <returns>An array of calculated segments.</returns>
-		CalculatedSegment[] GetSegments(int segmentCount, RemoteFileInfo fileSize);
+		CalculatedSegment[] GetSegments(int segmentCount, RemoteFileInfo remoteFileInfo);
 	}
 }

@@ -14,15 +14,15 @@ namespace SuperMap.Update.ProductJuge
         /// </summary>
         public Product Juge(string path)
         {
-            string[] dllFiles = Directory.GetFiles(path);
-            int i = 0;
+            string[] files = Directory.GetFiles(path);
+            int licenseReadCount = 0;
             string licenseManagerFile = string.Empty;
-            foreach (string file in dllFiles)
+            foreach (string file in files)
             {
                 string fileName = Path.GetFileNameWithoutExtension(file);
                 if (fileName.Contains("LicenseRead"))
                 {
-                    i++;
+                    licenseReadCount++;
                 }
                 // Only the LicenseManager program is loaded below; its .config or .pdb is no assembly.
                 else if (fileName.Contains("LicenseManager") && Path.GetExtension(file).Equals(".exe", StringComparison.OrdinalIgnoreCase))
@@ -32,7 +32,7 @@ namespace SuperMap.Update.ProductJuge
             }
             Product product=null ;
             // The counter counts the LicenseRead files; the LicenseManager program must be there too.
-            if (i > 0 && licenseManagerFile.Length > 0)//必须2个文件都在一个目录
+            if (licenseReadCount > 0 && licenseManagerFile.Length > 0)//必须2个文件都在一个目录
             {
                 // LoadFile loads the assembly into the current process and keeps it there; it
                 // throws if the file is not a managed assembly.
@@ -49,14 +49,14 @@ namespace SuperMap.Update.ProductJuge
                         {
                             break;
                         }
-                        using (ResourceReader read = new ResourceReader(stream))
+                        using (ResourceReader reader = new ResourceReader(stream))
                         {
-                            IDictionaryEnumerator d = read.GetEnumerator();
-                            while (d.MoveNext())
+                            IDictionaryEnumerator enumerator = reader.GetEnumerator();
+                            while (enumerator.MoveNext())
                             {
-                                if (d.Key.ToString().Equals("Version"))
+                                if (enumerator.Key.ToString().Equals("Version"))
                                 {
-                                    version = d.Value.ToString();
+                                    version = enumerator.Value.ToString();
                                     break;
                                 }
                             }
