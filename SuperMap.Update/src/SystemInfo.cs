@@ -134,20 +134,16 @@ namespace SuperMap.Update
 				}
 				string installDateStringElement = "InstallDate";
 				string upTimeStringElement = "LastBootUpTime";
-				{
-					// The MOF text has the form `InstallDate = "yyyyMMddHHmmss.ffffff+zzz";`, so
-					// skipping the name plus ` = "` (15 chars) leaves the 14-digit date and time.
-					// If the property is missing, LastIndexOf gives -1 and Substring reads from
-					// the wrong offset or throws, which the catch traces.
-					string installDate = managementInfo.Substring(managementInfo.LastIndexOf(installDateStringElement) + 15, 14);
-					{
-						// Same layout as InstallDate: 14 name characters plus ` = "` gives the
-						// offset of 18.
-						string lastBootUpTime = managementInfo.Substring(managementInfo.LastIndexOf(upTimeStringElement) + 18, 14);
-						builder.AppendLine("System Install Date: " + installDate);
-						builder.AppendLine("System Last Boot Time: " + lastBootUpTime);
-					}
-				}
+				// The MOF text has the form `InstallDate = "yyyyMMddHHmmss.ffffff+zzz";`, so
+				// skipping the name plus ` = "` (15 chars) leaves the 14-digit date and time.
+				// If the property is missing, LastIndexOf gives -1 and Substring reads from
+				// the wrong offset or throws, which the catch traces.
+				string installDate = managementInfo.Substring(managementInfo.LastIndexOf(installDateStringElement) + 15, 14);
+				// Same layout as InstallDate: 14 name characters plus ` = "` gives the
+				// offset of 18.
+				string lastBootUpTime = managementInfo.Substring(managementInfo.LastIndexOf(upTimeStringElement) + 18, 14);
+				builder.AppendLine("System Install Date: " + installDate);
+				builder.AppendLine("System Last Boot Time: " + lastBootUpTime);
 			}
 			catch (Exception exp)
 			{

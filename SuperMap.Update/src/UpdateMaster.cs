@@ -60,7 +60,7 @@ namespace SuperMap.Update
             set
             {
                 this.m_currentProduct = value;
-                m_backupPath = Path.Combine(m_backupPath, m_currentProduct.Version.ToString() + "\\");
+                m_backupPath = Path.Combine(m_backupPath, m_currentProduct.Version + "\\");
             }
         }
 
@@ -96,8 +96,7 @@ namespace SuperMap.Update
             {
                 UpdateItem item = new UpdateItem();
                 item.Url = updateItemInfos[i].Url;
-                string downloadFile = Path.Combine(m_downloadPath, Global.GetWebFileName(item.Url));
-                item.DownloadFile = downloadFile;
+                item.DownloadFile = Path.Combine(m_downloadPath, Global.GetWebFileName(item.Url));
                 item.Name = updateItemInfos[i].Text;
                 item.FileSize = updateItemInfos[i].Size;
                 item.State = UpdateState.Wait;
@@ -212,7 +211,7 @@ namespace SuperMap.Update
                 {
                     DownloadProgress(this, new ProgressEventArgs(0, String.Format("正在下载: ({0}/{1}) {2}",
                         (m_queueItems.Count + 1).ToString(), m_updateItems.Count.ToString(),
-                        (download.Tag as UpdateItem).Name)));
+                        item.Name)));
                 }
             }
             m_timer.Start();
@@ -250,7 +249,7 @@ namespace SuperMap.Update
                 {
                     DownloadProgress(this, new ProgressEventArgs(-1, String.Format("正在下载: ({0}/{1}) {2}",
                         (m_queueItems.Count + 1).ToString(), m_updateItems.Count.ToString(),
-                        (download.Tag as UpdateItem).Name)));
+                        item.Name)));
                 }
             }
             else
@@ -293,7 +292,7 @@ namespace SuperMap.Update
                 item = m_queueItems.Dequeue();
                 if (FileProgress != null)
                 {
-                    FileProgress(this, new ProgressEventArgs((double)(m_updateItems.Count - m_queueItems.Count) / (double)m_updateItems.Count * 50, "正在解压: " + item.Name));
+                    FileProgress(this, new ProgressEventArgs((double)(m_updateItems.Count - m_queueItems.Count) / m_updateItems.Count * 50, "正在解压: " + item.Name));
                 }
                 if (!setupEngineer.Decompress(item, m_decompressPath))
                 {
@@ -334,7 +333,7 @@ namespace SuperMap.Update
                     string installedFile = currentFile.Remove(0, m_currentPath.Length);
                     if (FileProgress != null)
                     {
-                        FileProgress(this, new ProgressEventArgs((double)i / (double)decompressedItems.Length * 50 + 50,
+                        FileProgress(this, new ProgressEventArgs((double)i / decompressedItems.Length * 50 + 50,
                             "正在安装: " + installedFile));
                     }
                     UpdateLog.Instance.Append("已更新文件:  ");

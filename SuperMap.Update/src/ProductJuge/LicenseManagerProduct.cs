@@ -66,7 +66,7 @@ namespace SuperMap.Update.ProductJuge
                 }
                 product = new Product();
                 product.ProductType = ProductType.SuperMapLicenseManager;
-                product.Platform = (Platforms)Enum.Parse(typeof(Platforms), "Win32");
+                product.Platform = Platforms.Win32;
                 product.Version = string.IsNullOrEmpty(version)?"6.0.0.0":version;
                 // A Version resource that cannot be parsed throws here, and nothing in this method
                 // catches it.
